@@ -476,10 +476,10 @@ namespace Telneren.Meteo.SF15.HardLib
                 {
                     if (package.Values[i] != null)
                     {
-                        // Value in hundredths as big-endian signed 16-bit: 21.5 becomes 2150,
-                        // bytes 0x08 0x66.
-                        buffer[pos] = (byte)((short)(package.Values[i]*100) >> 8);
-                        buffer[pos+1] = (byte)((short)(package.Values[i]*100) & 0xff);
+                        // Value rounded to hundredths as big-endian signed 16-bit: 21.5 becomes
+                        // 2150, bytes 0x08 0x66.
+                        buffer[pos] = (byte)((short)Math.Round((double)package.Values[i]*100) >> 8);
+                        buffer[pos+1] = (byte)((short)Math.Round((double)package.Values[i]*100) & 0xff);
                     }
                     else
                     {

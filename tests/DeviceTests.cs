@@ -69,7 +69,7 @@ namespace Telneren.Meteo.SF15.HardLib.Tests
         {
             using (PortHandler handler = Device())
             {
-                double[] values = { -0.5, 0.25, -12.75, 0.01, 100, -327.68, 3.5, 0, -1, 2.2 };
+                double[] values = { -0.5, 0.25, -12.75, 0.01, 100, -327.68, 3.5, 0, -0.57, 0.29 };
                 handler.SetCorrection(values);
                 Corrections corrections = handler.GetCorrections();
                 Assert.Equal(values, corrections.Data);
