@@ -490,7 +490,7 @@ namespace Telneren.Meteo.SF15.HardLib
                     pos += 2;
                 }
                 buffer[35] = IntToDalas(package.MesurementTime.Hour);
-                buffer[36] = IntToDalas(package.MesurementTime.Second);
+                buffer[36] = IntToDalas(package.MesurementTime.Minute);
                 // Checksum is computed after all data bytes 1 to 36 are filled in.
                 int[] crc = CalcCRC(buffer);
                 buffer[37] = (byte)crc[0];
