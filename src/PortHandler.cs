@@ -312,10 +312,10 @@ namespace Telneren.Meteo.SF15.HardLib
             {
                 OpenPort();
                 DataPackage package = new DataPackage(sensorsCount);
-                DataPackage answerPackage = new DataPackage(sensorsCount);
+                DataPackage requestPackage = new DataPackage(sensorsCount);
                 // A request packet; the reply is decoded into a separate package.
-                answerPackage.Command = (byte)Command.ReadCorrections;
-                WriteData(PackData(answerPackage));
+                requestPackage.Command = (byte)Command.ReadCorrections;
+                WriteData(PackData(requestPackage));
                 package = ReadData();
                 ClosePort();
                 // Throws BadPacketException if any returned offset is the "no value" marker.
@@ -334,19 +334,19 @@ namespace Telneren.Meteo.SF15.HardLib
             {
                 OpenPort();
                 DataPackage package = new DataPackage(sensorsCount);
-                DataPackage answerPackage = new DataPackage(sensorsCount);
-                answerPackage.Command = (byte)Command.ReadDevNumberAndDate;
-                WriteData(PackData(answerPackage));
+                DataPackage requestPackage = new DataPackage(sensorsCount);
+                requestPackage.Command = (byte)Command.ReadDevNumberAndDate;
+                WriteData(PackData(requestPackage));
                 package = ReadData();
                 profile.SetDevNumber(package.DeviceNumber);
                 profile.SetManufacturingDate(package.Date);
-                answerPackage.Command = (byte)Command.ReadCorrections;
-                WriteData(PackData(answerPackage));
+                requestPackage.Command = (byte)Command.ReadCorrections;
+                WriteData(PackData(requestPackage));
                 package = ReadData();
                 profile.SetDateOfSetCorrections(package.Date);
                 profile.SetCorrections(package.Values);
-                answerPackage.Command = (byte)Command.ReadData;
-                WriteData(PackData(answerPackage));
+                requestPackage.Command = (byte)Command.ReadData;
+                WriteData(PackData(requestPackage));
                 package = ReadData();
                 // DiffTime is the absolute gap between device clock and PC clock; its sign is
                 // dropped.
@@ -373,9 +373,9 @@ namespace Telneren.Meteo.SF15.HardLib
             {
                 OpenPort();
                 DataPackage package = new DataPackage(sensorsCount);
-                DataPackage answerPackage = new DataPackage(sensorsCount);
-                answerPackage.Command = (byte)Command.ReadData;
-                WriteData(PackData(answerPackage));
+                DataPackage requestPackage = new DataPackage(sensorsCount);
+                requestPackage.Command = (byte)Command.ReadData;
+                WriteData(PackData(requestPackage));
                 package = ReadData();
                 ClosePort();
                 ThermometersReading reading = new ThermometersReading(package.Date, package.MesurementTime, package.Values,
