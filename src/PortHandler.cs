@@ -114,7 +114,7 @@ namespace Telneren.Meteo.SF15.HardLib
             public DateTime Date;
             public string DeviceNumber;
             public double?[] Values;
-            public DateTime MesurementTime;
+            public DateTime MeasurementTime;
             public int State;
             public DataPackage(int sensCount)
             {
@@ -129,7 +129,7 @@ namespace Telneren.Meteo.SF15.HardLib
                     // Null encodes as the 0xD8 0xF0 "no value" marker when packed.
                     this.Values[i] = null;
                 }
-                this.MesurementTime = new DateTime();
+                this.MeasurementTime = new DateTime();
                 this.State = 0;
             }
         }
@@ -378,7 +378,7 @@ namespace Telneren.Meteo.SF15.HardLib
                 WriteData(PackData(requestPackage));
                 package = ReadData();
                 ClosePort();
-                ThermometersReading reading = new ThermometersReading(package.Date, package.MesurementTime, package.Values,
+                ThermometersReading reading = new ThermometersReading(package.Date, package.MeasurementTime, package.Values,
                     package.State, package.DeviceNumber);
                 return reading;
             }
@@ -489,8 +489,8 @@ namespace Telneren.Meteo.SF15.HardLib
                     }
                     pos += 2;
                 }
-                buffer[35] = IntToDalas(package.MesurementTime.Hour);
-                buffer[36] = IntToDalas(package.MesurementTime.Minute);
+                buffer[35] = IntToDalas(package.MeasurementTime.Hour);
+                buffer[36] = IntToDalas(package.MeasurementTime.Minute);
                 // Checksum is computed after all data bytes 1 to 36 are filled in.
                 int[] crc = CalcCRC(buffer);
                 buffer[37] = (byte)crc[0];
@@ -536,7 +536,7 @@ namespace Telneren.Meteo.SF15.HardLib
                 if (buffer[35] != 0xD8)
                 {
                     DateTime dt = DateTime.Now;
-                    package.MesurementTime = new DateTime(dt.Year, dt.Month, dt.Day, DalasToInt(buffer[35]), DalasToInt(buffer[36]), 0);
+                    package.MeasurementTime = new DateTime(dt.Year, dt.Month, dt.Day, DalasToInt(buffer[35]), DalasToInt(buffer[36]), 0);
                 }
                 package.State = (int)buffer[2];
                 return package;
