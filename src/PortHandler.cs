@@ -452,9 +452,9 @@ namespace Telneren.Meteo.SF15.HardLib
             byte[] buffer = new byte[packetSize];
             try
             {
-                buffer[0] = (byte)0x20;
-                buffer[1] = (byte)0x40;
-                buffer[2] = (byte)0x30;
+                buffer[0] = 0x20;
+                buffer[1] = 0x40;
+                buffer[2] = 0x30;
                 // Numbers go as BCD, one decimal digit per nibble: 25 becomes 0x25.
                 buffer[3] = IntToDalas(package.Command);
                 buffer[4] = IntToDalas(package.Date.Day);
@@ -466,11 +466,11 @@ namespace Telneren.Meteo.SF15.HardLib
                 buffer[9] = IntToDalas(package.Date.Second);
                 // Each pair of decimal digits is sent as a plain byte value, not BCD: "12" becomes
                 // 0x0C.
-                buffer[10] = (byte)Byte.Parse(package.DeviceNumber.Substring(0, 2), System.Globalization.CultureInfo.CurrentCulture);
-                buffer[11] = (byte)Byte.Parse(package.DeviceNumber.Substring(2, 2), System.Globalization.CultureInfo.CurrentCulture);
-                buffer[12] = (byte)Byte.Parse(package.DeviceNumber.Substring(4, 2), System.Globalization.CultureInfo.CurrentCulture);
-                buffer[13] = (byte)Byte.Parse(package.DeviceNumber.Substring(6, 2), System.Globalization.CultureInfo.CurrentCulture);
-                buffer[14] = (byte)Byte.Parse(package.DeviceNumber.Substring(8, 2), System.Globalization.CultureInfo.CurrentCulture);
+                buffer[10] = Byte.Parse(package.DeviceNumber.Substring(0, 2), System.Globalization.CultureInfo.CurrentCulture);
+                buffer[11] = Byte.Parse(package.DeviceNumber.Substring(2, 2), System.Globalization.CultureInfo.CurrentCulture);
+                buffer[12] = Byte.Parse(package.DeviceNumber.Substring(4, 2), System.Globalization.CultureInfo.CurrentCulture);
+                buffer[13] = Byte.Parse(package.DeviceNumber.Substring(6, 2), System.Globalization.CultureInfo.CurrentCulture);
+                buffer[14] = Byte.Parse(package.DeviceNumber.Substring(8, 2), System.Globalization.CultureInfo.CurrentCulture);
                 int pos = 15;
                 for (int i = 0; i < sensorsCount; i++)
                 {
@@ -484,8 +484,8 @@ namespace Telneren.Meteo.SF15.HardLib
                     else
                     {
                         // Marker for "no value", the same pair UnpackData maps back to null.
-                        buffer[pos] = (byte)0xd8;
-                        buffer[pos+1] = (byte)0xf0;
+                        buffer[pos] = 0xd8;
+                        buffer[pos+1] = 0xf0;
                     }
                     pos += 2;
                 }
@@ -495,7 +495,7 @@ namespace Telneren.Meteo.SF15.HardLib
                 int[] crc = CalcCRC(buffer);
                 buffer[37] = (byte)crc[0];
                 buffer[38] = (byte)crc[1];
-                buffer[39] = (byte)0x0D;
+                buffer[39] = 0x0D;
             }
             catch
             {
@@ -538,7 +538,7 @@ namespace Telneren.Meteo.SF15.HardLib
                     DateTime dt = DateTime.Now;
                     package.MeasurementTime = new DateTime(dt.Year, dt.Month, dt.Day, DalasToInt(buffer[35]), DalasToInt(buffer[36]), 0);
                 }
-                package.State = (int)buffer[2];
+                package.State = buffer[2];
                 return package;
             }
             catch
