@@ -276,7 +276,7 @@ namespace Telneren.Meteo.SF15.HardLib
             {
                 OpenPort();
                 // The device takes exactly ten offsets, one per sensor.
-                if (correction.Length != 10)
+                if (correction.Length != sensorsCount)
                 {
                     throw new BadPacketException();
                 }
@@ -518,7 +518,7 @@ namespace Telneren.Meteo.SF15.HardLib
                     + buffer[13].ToString("00", System.Globalization.CultureInfo.CurrentCulture)
                     + buffer[14].ToString("00", System.Globalization.CultureInfo.CurrentCulture);
                 int pos = 15;
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < sensorsCount; i++)
                 {
                     // The 0xD8 0xF0 pair means the sensor has no reading.
                     if (buffer[pos] == 0xD8 && (buffer[pos+1] == 0xF0))
