@@ -311,12 +311,11 @@ namespace Telneren.Meteo.SF15.HardLib
             try
             {
                 OpenPort();
-                DataPackage package = new DataPackage(sensorsCount);
                 DataPackage requestPackage = new DataPackage(sensorsCount);
                 // A request packet; the reply is decoded into a separate package.
                 requestPackage.Command = (byte)Command.ReadCorrections;
                 WriteData(PackData(requestPackage));
-                package = ReadData();
+                DataPackage package = ReadData();
                 ClosePort();
                 // Throws BadPacketException if any returned offset is the "no value" marker.
                 return new Corrections(package.Date, package.Values);
@@ -333,11 +332,10 @@ namespace Telneren.Meteo.SF15.HardLib
             try
             {
                 OpenPort();
-                DataPackage package = new DataPackage(sensorsCount);
                 DataPackage requestPackage = new DataPackage(sensorsCount);
                 requestPackage.Command = (byte)Command.ReadDevNumberAndDate;
                 WriteData(PackData(requestPackage));
-                package = ReadData();
+                DataPackage package = ReadData();
                 profile.SetDevNumber(package.DeviceNumber);
                 profile.SetManufacturingDate(package.Date);
                 requestPackage.Command = (byte)Command.ReadCorrections;
@@ -372,15 +370,13 @@ namespace Telneren.Meteo.SF15.HardLib
             try
             {
                 OpenPort();
-                DataPackage package = new DataPackage(sensorsCount);
                 DataPackage requestPackage = new DataPackage(sensorsCount);
                 requestPackage.Command = (byte)Command.ReadData;
                 WriteData(PackData(requestPackage));
-                package = ReadData();
+                DataPackage package = ReadData();
                 ClosePort();
-                ThermometersReading reading = new ThermometersReading(package.Date, package.MeasurementTime, package.Values,
+                return new ThermometersReading(package.Date, package.MeasurementTime, package.Values,
                     package.State, package.DeviceNumber);
-                return reading;
             }
             catch
             {
