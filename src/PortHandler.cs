@@ -142,8 +142,6 @@ namespace Telneren.Meteo.SF15.HardLib
                 // Short pause after closing before the port is reopened.
                 Thread.Sleep(50);
             }
-            // Assigns the port's own name back to itself.
-            port.PortName = PortName;
             port.Open();
         }
 
