@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Telneren.Meteo.SF15.HardLib
 {
